@@ -1,0 +1,33 @@
+namespace CalvaRix.DesktopAuth;
+
+/// <summary>
+/// CalvaRix desktop OIDC auth options.
+/// </summary>
+public class CalvarixAuthOptions
+{
+    /// <summary>
+    /// The default for Scope repeats this text instead of referencing it, so changing the constant
+    /// alone has no effect.
+    /// </summary>
+    public const string VarsayilanKapsam = "openid profile email offline_access";
+
+    /// <summary>
+    /// OAuth issuer base URL — Keycloak.
+    /// </summary>
+    public string KeycloakBaseUrl { get; set; } = "https://kayit.calvarix.example";
+
+    public string Realm { get; set; } = "calvarix";
+
+    public string ClientId { get; set; } = "jalnovo-desktop";
+
+    /// <summary>
+    /// Sent with every request, but only when non-blank.
+    /// </summary>
+    public string? ClientSecret { get; set; }
+
+    /// <summary>offline_access — refresh_token ile uzun süreli oturum.</summary>
+    public string Scope { get; set; } = "openid profile email offline_access";
+
+    /// <summary>Access token kalan süresi bu saniyenin altındaysa auto-refresh.</summary>
+    public int RefreshThresholdSeconds { get; set; } = 60;
+}
