@@ -163,7 +163,7 @@ public sealed class KayisiFmeaClient
     {
         // A message parsed from the response body takes precedence; the status-based texts are
         // only fallbacks.
-        string mesaj = KayisiExportClient.CakismayiCoz(govde).mesaj;
+        string mesaj = KayisiExportClient.CakismayiCoz(govde).Hata;
         if (!string.IsNullOrWhiteSpace(mesaj)) return mesaj;
         return durum switch
         {

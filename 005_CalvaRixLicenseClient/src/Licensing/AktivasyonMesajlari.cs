@@ -1,5 +1,4 @@
 using CalvaRix.LicenseClient.Models;
-using CalvaRix.LicenseClient.Offline;
 
 namespace CalvaRix.LicenseClient.Licensing;
 
@@ -18,9 +17,9 @@ public static class AktivasyonMesajlari
             return "Lisans etkin.";
         }
 
-        // This must run before the switch: Valid and Grace have no arm there and would otherwise
-        // fall to the generic rejection text, blaming the key.
-        if (s.Durum is AuthorizationStatus.Valid or AuthorizationStatus.Grace
+        // This must run before the switch: Authorized and AuthorizedFromCache have no arm there and
+        // would otherwise fall to the generic rejection text, blaming the key.
+        if (s.Durum is AuthorizationStatus.Authorized or AuthorizationStatus.AuthorizedFromCache
             && !s.ImzaliLisansSaklandi)
         {
             return "Anahtar sunucuda DOĞRULANDI, ancak imzalı lisans dosyası alınamadı. " +

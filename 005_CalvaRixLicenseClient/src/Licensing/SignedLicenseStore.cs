@@ -312,7 +312,7 @@ public sealed class SignedLicenseStore
         {
             using System.Net.Http.HttpClient http = new() { BaseAddress = new Uri(GatewayBaseUrl), Timeout = TimeSpan.FromSeconds(20) };
             using LicenseClient client = new(http);
-            LicenseGate gate = new(client, ProductSlug, appVersion, product: Product);
+            LicenseGate gate = new(client, ProductSlug, appVersion, expectedProduct: Product);
             try
             {
                 // An activation failure is swallowed on purpose; authorisation still runs and
