@@ -17,7 +17,7 @@ public sealed class SahteHandler(Func<Istek, HttpResponseMessage> cevap) : HttpM
         var govde = req.Content is null ? "" : await req.Content.ReadAsStringAsync(ct);
         var basliklar = req.Headers.Concat(req.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
             .ToDictionary(h => h.Key, h => string.Join(",", h.Value), StringComparer.OrdinalIgnoreCase);
-        var istek = new Istek(req.Method.Method, req.RequestUri!.ToString(), govde, basliklar);
+        var istek = new Istek(req.Method.Method, req.RequestUri!.AbsoluteUri, govde, basliklar);
         lock (Istekler) Istekler.Add(istek);
         return cevap(istek);
     }
