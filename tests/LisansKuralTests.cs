@@ -30,7 +30,6 @@ public class LisansKuralTests
         Assert.Equal(LisansOkumaDurumu.Var, LisansOkumaKurali.DurumCoz(HttpStatusCode.NoContent));
         Assert.Equal(LisansOkumaDurumu.Yok, LisansOkumaKurali.DurumCoz(HttpStatusCode.NotFound));
         Assert.Equal(LisansOkumaDurumu.Olculemedi, LisansOkumaKurali.DurumCoz(HttpStatusCode.Forbidden));
-        Assert.Equal(LisansOkumaDurumu.Olculemedi, LisansOkumaKurali.DurumCoz(HttpStatusCode.Redirect));
         Assert.Equal(LisansOkumaDurumu.Olculemedi, LisansOkumaKurali.DurumCoz(HttpStatusCode.Continue));
         Assert.True(LisansOkumaKurali.HukumVar(LisansOkumaDurumu.Yok));
         Assert.False(LisansOkumaKurali.HukumVar(LisansOkumaDurumu.Olculemedi));

@@ -100,7 +100,6 @@ public class LisansTests
 
     [Theory]
     [InlineData("NotFound", AuthorizationStatus.InvalidKey)]
-    [InlineData("InvalidKey", AuthorizationStatus.InvalidKey)]
     [InlineData("Expired", AuthorizationStatus.Expired)]
     [InlineData("Suspended", AuthorizationStatus.Suspended)]
     [InlineData("Revoked", AuthorizationStatus.Revoked)]

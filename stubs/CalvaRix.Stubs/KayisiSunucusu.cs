@@ -3,6 +3,7 @@
 // Planlar, belgeler, muayeneler ve FMEA satırları bellekte tutulur; FMEA listesi ve iş merkezleri veri/'den okunur.
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using CalvaRix.Kayisi.KaliteClient;
 
 namespace CalvaRix.Stubs;
@@ -26,6 +27,7 @@ public sealed class KayisiSunucusu
         public int PuansizSatir { get; set; }
         public int? UrunId { get; set; }
         public long? RevizyonId { get; set; }
+        [JsonIgnore] public List<KayisiFmeaTaslakSatiri> Satirlar { get; } = [];
     }
 
     private readonly string _veri;
@@ -154,6 +156,7 @@ public sealed class KayisiSunucusu
             var fmea = _fmealar.FirstOrDefault(f => f.Id == id);
             if (fmea is null) return Hata(404, "FMEA bulunamadı.");
             // Taslak satırlar puan (S/O/D) taşımaz: hepsi puansız eklenir.
+            fmea.Satirlar.AddRange(satirlar);
             fmea.SatirSayisi += satirlar.Count;
             fmea.PuansizSatir += satirlar.Count;
             var uyarilar = satirlar.Select((s, i) => (s, i)).Where(x => string.IsNullOrWhiteSpace(x.s.HataModu))
