@@ -73,8 +73,8 @@ public class OturumTests
             () => OAuthHata("expired_token"), () => new HttpResponseMessage(HttpStatusCode.BadGateway));
         var cihaz = await c.StartDeviceFlowAsync();
 
-        // slow_down aralığı 1'den 6 saniyeye çıkarır: 2,5 saniyede ikinci sorgu gitmemiş olmalı.
-        using var iptal = new CancellationTokenSource(TimeSpan.FromSeconds(2.5));
+        // slow_down aralığı 1'den 6 saniyeye çıkarır: 4 saniyede ikinci sorgu gitmemiş olmalı.
+        using var iptal = new CancellationTokenSource(TimeSpan.FromSeconds(4));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c.PollForTokenAsync(cihaz, iptal.Token));
         Assert.Equal(2, h.Istekler.Count);
 
