@@ -1,7 +1,6 @@
 // Güncelleme sunucusunun (manifest ve kurulum dosyası) ve çökme/geri bildirim ucunun (/api/geri-bildirim)
 // yerine geçen sahte sunucu. Manifest veri/guncelleme.json'dan kurulur; indirme adresi ve SHA-256,
 // bu sunucunun da verdiği veri/CalvaRixSetup.msi dosyasından hesaplanır.
-using System.Security.Cryptography;
 using System.Text.Json;
 using CalvaRix.DesktopSecurity;
 
@@ -18,7 +17,7 @@ public sealed class GuncellemeSunucusu(string veri)
             var m = JsonSerializer.Deserialize<UpdateManifest>(
                 File.ReadAllText(Path.Combine(veri, "guncelleme.json")), JsonSerializerOptions.Web)!;
             m.DownloadUrl = $"{r.Scheme}://{r.Host}/guncelleme/{Kurulum}";
-            m.Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(veri, Kurulum)))).ToLowerInvariant();
+            m.Sha256 = DesktopUpdateService.ComputeSha256(Path.Combine(veri, Kurulum));
             return Results.Json(m);
         });
         app.MapGet("/guncelleme/" + Kurulum, () => Results.File(Path.Combine(veri, Kurulum), "application/octet-stream"));

@@ -93,8 +93,7 @@ public sealed class KeycloakSunucusu
                         return Hata("expired_token", "Cihaz kodunun süresi doldu.");
                     if (cihaz.Onaylayan is null)
                         return Hata("authorization_pending", "Kullanıcı henüz onaylamadı.");
-                    var ozet = SHA256.HashData(Encoding.ASCII.GetBytes(f["code_verifier"].ToString()));
-                    if (Convert.ToBase64String(ozet).TrimEnd('=').Replace('+', '-').Replace('/', '_') != cihaz.Challenge)
+                    if (B64Url(SHA256.HashData(Encoding.ASCII.GetBytes(f["code_verifier"].ToString()))) != cihaz.Challenge)
                         return Hata("invalid_grant", "PKCE doğrulaması tutmadı.");
                     _cihazlar.Remove(f["device_code"].ToString());
                     return TokenVer(cihaz.Onaylayan, f["scope"]);
