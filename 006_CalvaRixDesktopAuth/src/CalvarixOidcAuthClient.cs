@@ -25,7 +25,7 @@ public class CalvarixOidcAuthClient : ICalvarixAuthProvider, ICalvarixDeviceFlow
     /// </summary>
     private readonly bool _ownsHttpClient;
     /// <summary>
-    /// Guards every refresh and the local clear in LogoutAsync. It is not reentrant, so code
+    /// Guards every refresh and the local clear in Logout and LogoutAsync. It is not reentrant, so code
     /// already holding it must call RefreshInternalAsync, never RefreshTokenAsync.
     /// </summary>
     private readonly SemaphoreSlim _refreshKilidi = new SemaphoreSlim(1, 1);
@@ -313,8 +313,11 @@ public class CalvarixOidcAuthClient : ICalvarixAuthProvider, ICalvarixDeviceFlow
     /// </summary>
     public void Logout()
     {
-        // Unlike LogoutAsync, this clear takes no lock.
-        _storage.ClearToken();
+        // Like LogoutAsync, the clear waits for a refresh in flight, so that refresh cannot save
+        // its token after the logout.
+        _refreshKilidi.Wait();
+        try { _storage.ClearToken(); }
+        finally { _refreshKilidi.Release(); }
     }
 
     /// <summary>
