@@ -172,13 +172,14 @@ public class KayisiExportClient
     /// Okunamayan gövde için: planId 0, kod boş, ileti yok.</summary>
     public static (long PlanId, string Kod, string? Hata) CakismayiCoz(string? govde)
     {
-        // Empty, whitespace or non-JSON bodies yield (0, "", null) rather than throwing, so
-        // callers can test planId <= 0.
+        // Empty, whitespace, non-JSON or non-object bodies yield (0, "", null) rather than throwing,
+        // so callers can test planId <= 0.
         if (string.IsNullOrWhiteSpace(govde)) return (0, "", null);
         try
         {
             using var doc = JsonDocument.Parse(govde);
             var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return (0, "", null);
             // A missing or non-integer planId reads as 0, and a non-string kod reads as empty,
             // which the importer rejects.
             var id = root.TryGetProperty("planId", out var pid) && pid.TryGetInt64(out var lng) ? lng : 0L;
