@@ -130,7 +130,8 @@ public sealed class DesktopUpdateService
             var tempDir = Path.Combine(Path.GetTempPath(), _productSlug + "-Update");
             Directory.CreateDirectory(tempDir);
 
-            var urlExt = Path.GetExtension(manifest.DownloadUrl);
+            // The query and fragment of a signed link are not part of the file name.
+            var urlExt = Path.GetExtension(manifest.DownloadUrl.Split('?', '#')[0]);
             if (string.IsNullOrEmpty(urlExt)) urlExt = ".exe";
             var localPath = Path.Combine(tempDir, _productSlug + "-Setup-" + manifest.LatestVersion + urlExt);
 
