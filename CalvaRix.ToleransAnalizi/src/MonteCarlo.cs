@@ -53,13 +53,13 @@ public static class MonteCarlo
     public static MonteCarloSonucu Simule(IReadOnlyList<ZincirOlcusu> olculer,
                                           IReadOnlyList<OlcuDagilimi> dagilimlar,
                                           FonksiyonelSinir? sinir = null,
-                                          int deneme = 100_000,
-                                          int tohum = 20261014)
+                                          int deneme = VarsayilanDeneme,
+                                          int tohum = VarsayilanTohum)
     {
         var hata = Dogrula(olculer, dagilimlar, sinir, deneme);
         if (hata is not null) throw new ArgumentException(hata, nameof(olculer));
         var k = olculer.Count;
-        var tur = new DagilimTuru[k]; var orta = new double[k]; var anahtar = new double[k];
+        var tur = new DagilimTuru[k]; var orta = new double[k]; var olcek = new double[k];
         var isaret = new int[k]; var sigma = new double[k];
         var uyarilar = new List<string>();
         for (var i = 0; i < k; i++)
@@ -72,15 +72,15 @@ public static class MonteCarlo
                 case DagilimTuru.Normal:
                     // The tolerance band is treated as ±3σ around its midpoint: a 0.06 wide band
                     // gives σ = 0.01.
-                    orta[i] = (alt + ust) / 2; anahtar[i] = (ust - alt) / 6; sigma[i] = anahtar[i]; break;
+                    orta[i] = (alt + ust) / 2; olcek[i] = (ust - alt) / 6; sigma[i] = olcek[i]; break;
                 case DagilimTuru.Duzgun:
                     // For the uniform case the two slots hold the band ends rather than centre and
                     // scale; sampling reads them as lower and upper bound. σ = width/√12, so a
                     // 0.06 band gives about 0.0173.
-                    orta[i] = alt; anahtar[i] = ust; sigma[i] = (ust - alt) / Math.Sqrt(12); break;
+                    orta[i] = alt; olcek[i] = ust; sigma[i] = (ust - alt) / Math.Sqrt(12); break;
                 case DagilimTuru.Olculmus:
-                    // §5.4: ortalama nominalin değil ölçülen ortalamanın etrafına kurulur.
-                    orta[i] = d.Ortalama!.Value; anahtar[i] = d.StdSapma!.Value; sigma[i] = anahtar[i];
+                    // Ortalama nominalin değil ölçülen ortalamanın etrafına kurulur.
+                    orta[i] = d.Ortalama!.Value; olcek[i] = d.StdSapma!.Value; sigma[i] = olcek[i];
                     // The warning fires below 30 samples, while validation already rejects fewer
                     // than EnAzOlcum.
                     if (d.OrnekSayisi is { } en && en < 30)
@@ -102,8 +102,8 @@ public static class MonteCarlo
             for (var i = 0; i < k; i++)
             {
                 var x = tur[i] == DagilimTuru.Duzgun
-                    ? orta[i] + (anahtar[i] - orta[i]) * rast.NextDouble()
-                    : orta[i] + anahtar[i] * StandartNormal(rast);
+                    ? orta[i] + (olcek[i] - orta[i]) * rast.NextDouble()
+                    : orta[i] + olcek[i] * StandartNormal(rast);
                 // Yon is cast to int and used as a multiplier, so it is expected to be +1 or −1
                 // for the dimension to add or subtract.
                 z += isaret[i] * x;
