@@ -43,9 +43,7 @@ public static class ToleransZinciri
                 return $"{ad}: üst sapma alt sapmadan küçük olamaz (ör. ±0,1 → üst +0,1, alt −0,1).";
             }
 
-            var yon = o.Yon;
-            var isaret = yon is ZincirYonu.Eksi or ZincirYonu.Arti;
-            if (!isaret)
+            if (o.Yon is not (ZincirYonu.Eksi or ZincirYonu.Arti))
             {
                 return $"{ad}: yön artı ya da eksi olmalı.";
             }
@@ -107,8 +105,8 @@ public static class ToleransZinciri
             // deviations such as 10 +0.2/0, the centre is 10.1, and the RSS band is built around
             // it.
             toplamOrta += y * (o.Nominal + (o.UstSapma + o.AltSapma) / 2.0);
-            var uyar = (o.UstSapma - o.AltSapma) / 2.0;
-            varyansToplami += uyar * uyar;
+            var yariTolerans = (o.UstSapma - o.AltSapma) / 2.0;
+            varyansToplami += yariTolerans * yariTolerans;
         }
 
         var rssYari = Math.Sqrt(varyansToplami);
@@ -117,10 +115,10 @@ public static class ToleransZinciri
         var benderYari = 1.5 * rssYari;
         var katkilar = olculer.Select(o =>
         {
-            var uyar = (o.UstSapma - o.AltSapma) / 2.0;
+            var yariTolerans = (o.UstSapma - o.AltSapma) / 2.0;
             // When every dimension has zero tolerance, the shares are set to 0 instead of dividing
             // by zero.
-            return new OlcuKatkisi(o.Ad, uyar, varyansToplami > 0 ? uyar * uyar / varyansToplami : 0);
+            return new OlcuKatkisi(o.Ad, yariTolerans, varyansToplami > 0 ? yariTolerans * yariTolerans / varyansToplami : 0);
         }).ToList();
 
         // A limit with both ends null is treated the same as having no limit. Both verdicts then
