@@ -346,9 +346,9 @@ try { Remove-Item -LiteralPath $PSCommandPath -Force -ErrorAction SilentlyContin
             if (!string.IsNullOrEmpty(file))
             {
                 var fvi = FileVersionInfo.GetVersionInfo(file);
-                var file2 = fvi.FileVersion;
-                if (!string.IsNullOrWhiteSpace(file2) && !IsPlaceholderVersion(file2))
-                    return file2;
+                var fileVersion = fvi.FileVersion;
+                if (!string.IsNullOrWhiteSpace(fileVersion) && !IsPlaceholderVersion(fileVersion))
+                    return fileVersion;
             }
         }
         catch { }
