@@ -5,10 +5,7 @@ namespace CalvaRix.DesktopAuth;
 /// </summary>
 public class CalvarixAuthOptions
 {
-    /// <summary>
-    /// The default for Scope repeats this text instead of referencing it, so changing the constant
-    /// alone has no effect.
-    /// </summary>
+    /// <summary>Varsayılan <see cref="Scope"/>.</summary>
     public const string VarsayilanKapsam = "openid profile email offline_access";
 
     /// <summary>
@@ -26,7 +23,7 @@ public class CalvarixAuthOptions
     public string? ClientSecret { get; set; }
 
     /// <summary>offline_access — refresh_token ile uzun süreli oturum.</summary>
-    public string Scope { get; set; } = "openid profile email offline_access";
+    public string Scope { get; set; } = VarsayilanKapsam;
 
     /// <summary>Access token kalan süresi bu saniyenin altındaysa auto-refresh.</summary>
     public int RefreshThresholdSeconds { get; set; } = 60;
