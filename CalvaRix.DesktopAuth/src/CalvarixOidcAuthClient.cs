@@ -459,11 +459,10 @@ public class CalvarixOidcAuthClient : ICalvarixAuthProvider, ICalvarixDeviceFlow
     internal static string Base64UrlEncode(byte[] bytes)
     {
         // Example: bytes FB FF give "+/8=" in Base64 and "-_8" here.
-        var base64 = Convert.ToBase64String(bytes)
+        return Convert.ToBase64String(bytes)
             .TrimEnd('=')
             .Replace('+', '-')
             .Replace('/', '_');
-        return base64;
     }
 
     public void Dispose()
