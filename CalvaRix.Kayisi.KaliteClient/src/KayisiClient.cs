@@ -155,9 +155,9 @@ public class KayisiExportClient
     public static string OlcumHatasi(int durum, string? govde)
     {
         // A readable "hata" field in the body takes precedence over the fixed per-status texts.
-        var ikinci = CakismayiCoz(govde).Hata;
-        if (!string.IsNullOrWhiteSpace(ikinci)) return ikinci!;
-        var iki = durum switch
+        var mesaj = CakismayiCoz(govde).Hata;
+        if (!string.IsNullOrWhiteSpace(mesaj)) return mesaj;
+        return durum switch
         {
             401 => "KAYISI oturumu doğrulamadı — “Firma / Bağlantı” ile yeniden giriş yapın.",
             403 => "KAYISI kontrol planlarını görme yetkiniz yok.",
@@ -165,7 +165,6 @@ public class KayisiExportClient
             409 => "Planda bu balon numarası birden çok kalemde var — hangisi olduğu belirsiz.",
             _ => $"KAYISI {durum} döndü."
         };
-        return iki;
     }
 
     /// <summary>KAYISI'nin 409 yanıtını çözer: hangi mevcut planın çakıştığı (id + kod) ve okunabilir ileti.
