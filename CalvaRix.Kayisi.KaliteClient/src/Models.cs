@@ -149,7 +149,7 @@ public static class PlanKodu
         var canonical = UzunlukOnEkli(drawing) + UzunlukOnEkli(revision) + UzunlukOnEkli(operation);
         var bytes = System.Text.Encoding.UTF8.GetBytes(canonical);
         var digest = System.Security.Cryptography.SHA256.HashData(bytes);
-        // ToHexString gives 64 uppercase hex characters, so every code is 7 + 4 + 64 = 75
+        // ToHexString gives 64 uppercase hex characters, so every code is 10 + 4 + 64 = 78
         // characters long.
         return JalnovoOnEki + "-OP-" + System.Convert.ToHexString(digest);
     }
