@@ -281,30 +281,30 @@ public static class CadImportService
             // Each pass takes the first open chain as the seed and keeps growing it until no
             // remaining chain touches either end. The loop runs at most once per remaining chain,
             // because every successful join removes one entry.
-            var (cx, cy) = acikZincir[0];
+            var (zincirNoktalari, zincirSegmentleri) = acikZincir[0];
             acikZincir.RemoveAt(0);
             bool artti = true;
             while (artti)
             {
                 artti = false;
-                var (curStart, curEnd) = (cx[0], cx[cx.Count - 1]);
+                var (curStart, curEnd) = (zincirNoktalari[0], zincirNoktalari[zincirNoktalari.Count - 1]);
                 // After a join the scan restarts from index 0, because the chain's ends have moved
                 // and a chain skipped earlier may now match.
                 for (var i = 0; i < acikZincir.Count; i++)
                 {
                     var (a1, a2) = (acikZincir[i].nokta[0], acikZincir[i].nokta[acikZincir[i].nokta.Count - 1]);
                     if (Dist2(curEnd, a1) <= tolKare)
-                    { cx.AddRange(acikZincir[i].nokta.Skip(1)); cy.AddRange(acikZincir[i].segment); }
+                    { zincirNoktalari.AddRange(acikZincir[i].nokta.Skip(1)); zincirSegmentleri.AddRange(acikZincir[i].segment); }
                     else if (Dist2(curEnd, a2) <= tolKare)
-                    { for (int k = acikZincir[i].nokta.Count - 2; k >= 0; k--) cx.Add(acikZincir[i].nokta[k]);
-                      cy.AddRange(Ters(acikZincir[i].segment)); }
+                    { for (int k = acikZincir[i].nokta.Count - 2; k >= 0; k--) zincirNoktalari.Add(acikZincir[i].nokta[k]);
+                      zincirSegmentleri.AddRange(Ters(acikZincir[i].segment)); }
                     else if (Dist2(curStart, a2) <= tolKare)
-                    { cx.InsertRange(0, acikZincir[i].nokta.Take(acikZincir[i].nokta.Count - 1));
-                      cy.InsertRange(0, acikZincir[i].segment); }
+                    { zincirNoktalari.InsertRange(0, acikZincir[i].nokta.Take(acikZincir[i].nokta.Count - 1));
+                      zincirSegmentleri.InsertRange(0, acikZincir[i].segment); }
                     else if (Dist2(curStart, a1) <= tolKare)
                     { var revAcik = acikZincir[i].nokta.ToList(); revAcik.Reverse();
-                      cx.InsertRange(0, revAcik.Take(revAcik.Count - 1));
-                      cy.InsertRange(0, Ters(acikZincir[i].segment)); }
+                      zincirNoktalari.InsertRange(0, revAcik.Take(revAcik.Count - 1));
+                      zincirSegmentleri.InsertRange(0, Ters(acikZincir[i].segment)); }
                     else continue;
                     acikZincir.RemoveAt(i);
                     artti = true;
@@ -312,17 +312,17 @@ public static class CadImportService
                 }
             }
             // Başlangıç/bitiş tol içinde buluşuyorsa KAPALI say.
-            bool yeniKapali = cx.Count >= 3 && Dist2(cx[0], cx[cx.Count - 1]) <= tolKare;
+            bool yeniKapali = zincirNoktalari.Count >= 3 && Dist2(zincirNoktalari[0], zincirNoktalari[zincirNoktalari.Count - 1]) <= tolKare;
             // Drop the duplicated end point only when the ends are within tolerance but not
             // identical, so the ring does not repeat its first vertex; an exact repeat stays in
             // the list.
-            if (yeniKapali && Dist2(cx[0], cx[cx.Count - 1]) > 0.0) cx.RemoveAt(cx.Count - 1);
-            double nMinX = cx.Min(p => p.x), nMinY = cx.Min(p => p.y),
-                   nMaxX = cx.Max(p => p.x), nMaxY = cx.Max(p => p.y);
+            if (yeniKapali && Dist2(zincirNoktalari[0], zincirNoktalari[zincirNoktalari.Count - 1]) > 0.0) zincirNoktalari.RemoveAt(zincirNoktalari.Count - 1);
+            double nMinX = zincirNoktalari.Min(p => p.x), nMinY = zincirNoktalari.Min(p => p.y),
+                   nMaxX = zincirNoktalari.Max(p => p.x), nMaxY = zincirNoktalari.Max(p => p.y);
             // The closed flag is checked again after the end point may have been removed, so a
             // chain left with fewer than 3 points stays open.
-            sonuc.Add(new Kontur(cx, yeniKapali && cx.Count >= 3,
-                nMinX, nMinY, nMaxX, nMaxY, cy));
+            sonuc.Add(new Kontur(zincirNoktalari, yeniKapali && zincirNoktalari.Count >= 3,
+                nMinX, nMinY, nMaxX, nMaxY, zincirSegmentleri));
         }
         return sonuc;
     }
@@ -333,14 +333,13 @@ public static class CadImportService
     private static CadImportResult ExtractPart(List<Entity> entities, double mmFactor,
         string birimKaynagi, List<string> uyarilar, string kod, string dosyaYolu)
     {
-        string kod2 = kod;
-        int desteklenmeyenOlcuduSayisi = 0;
+        int metinSayisi = 0;
         int desteklenmeyenSayisi = 0;
         var konturlar = new List<Kontur>();
         foreach (Entity entity in entities)
         {
             // Text: çizim anotasyonu — ölçüye katılmaz, ayrı sayılır
-            if (entity is Text) { desteklenmeyenOlcuduSayisi++; continue; }
+            if (entity is Text) { metinSayisi++; continue; }
             if (entity is not ICurve curve) { desteklenmeyenSayisi++; continue; }
             if (curve.IsPoint) { desteklenmeyenSayisi++; continue; }
             var noktalar = SampleCurve(entity, curve);
@@ -355,7 +354,7 @@ public static class CadImportService
                 SegmentUret(entity, noktalar)));
         }
         if (konturlar.Count == 0)
-            return CadImportResult.FromHata($"{kod2}: ölçülebilir kontur bulunamadı.");
+            return CadImportResult.FromHata($"{kod}: ölçülebilir kontur bulunamadı.");
 
         // Chaining runs before the main contour is chosen, so outlines drawn as separate lines and
         // arcs can still be picked as the part.
@@ -419,7 +418,7 @@ public static class CadImportService
         // Zero width or height, for example a single straight line along an axis, becomes an error
         // rather than a part with a zero size.
         if (olcumW <= 0 || olcumH <= 0)
-            return CadImportResult.FromHata($"{kod2}: sıfır boyutlu geometri (en={olcumW:0.###}, boy={olcumH:0.###} mm).");
+            return CadImportResult.FromHata($"{kod}: sıfır boyutlu geometri (en={olcumW:0.###}, boy={olcumH:0.###} mm).");
         if (desteklenmeyenSayisi > 0) uyarilar.Add($"{desteklenmeyenSayisi} desteklenmeyen nesne (yüzey/tarama vb.) ölçü hesabına katılmadı.");
         // Ana kontur başa, ardından sayılan diğer kapalı konturlar alana göre azalan sırayla.
         var sunulan = new List<Kontur>();
@@ -491,12 +490,12 @@ public static class CadImportService
                 foreach (var c in liste)
                 {
                     if (c is null) continue;
-                    var ckies = c is Entity cEntity ? SampleCurve(cEntity, c) : SampleICurve(c);
-                    if (ckies.Count < 2) continue;
+                    var altNoktalar = c is Entity cEntity ? SampleCurve(cEntity, c) : SampleICurve(c);
+                    if (altNoktalar.Count < 2) continue;
                     // Inside a composite curve only circles keep a true arc segment. Every other
                     // sub-curve, arcs included, is turned into lines between its sampled points.
-                    if (c is Circle) SegmentTopla(c, ckies, hedef);
-                    else NoktalardanDogrular(ckies, hedef);
+                    if (c is Circle) SegmentTopla(c, altNoktalar, hedef);
+                    else NoktalardanDogrular(altNoktalar, hedef);
                 }
                 break;
             case Line line:
@@ -511,10 +510,10 @@ public static class CadImportService
                 {
                     // Each consecutive pair of vertices gives one line, so n vertices give n-1
                     // segments. No closing segment is added here.
-                    for (var i = 0; i < ((Entity)entity).Vertices.Length - 1; i++)
+                    for (var i = 0; i < v.Length - 1; i++)
                         hedef.Add(new DogruSegmenti(
-                            (((Entity)entity).Vertices[i].X, ((Entity)entity).Vertices[i].Y),
-                            (((Entity)entity).Vertices[i + 1].X, ((Entity)entity).Vertices[i + 1].Y)));
+                            (v[i].X, v[i].Y),
+                            (v[i + 1].X, v[i + 1].Y)));
                 }
                 break;
             }
@@ -536,14 +535,14 @@ public static class CadImportService
             if (Math.Abs(d - r) > Math.Max(0.01, r * 0.001)) return null;
         }
         // Yön: orta nokta, başlangıçtan CCW ölçülen açıda bitişten önce geliyorsa yay CCW.
-        double startAcc = Aci(noktalar[0], cx, cy);
-        double midAcc = Aci(noktalar[noktalar.Count / 2], cx, cy);
-        double endAcc = Aci(noktalar[^1], cx, cy);
+        double baslangicAci = Aci(noktalar[0], cx, cy);
+        double ortaAci = Aci(noktalar[noktalar.Count / 2], cx, cy);
+        double bitisAci = Aci(noktalar[^1], cx, cy);
         // The arc is CCW when the middle point is reached no later than the end point while
         // sweeping counter-clockwise from the start. The 1e-9 keeps a mid point that coincides
         // with the end counted as CCW.
-        bool ccwAci = CcwFark(startAcc, midAcc) <= CcwFark(startAcc, endAcc) + 1e-9;
-        return new YaySegmenti((cx, cy), r, Norm(startAcc), Norm(endAcc), ccwAci, false);
+        bool ccwAci = CcwFark(baslangicAci, ortaAci) <= CcwFark(baslangicAci, bitisAci) + 1e-9;
+        return new YaySegmenti((cx, cy), r, Norm(baslangicAci), Norm(bitisAci), ccwAci, false);
 
         static double CcwFark(double from, double to)
         {
@@ -552,7 +551,7 @@ public static class CadImportService
             double f = (to - from) % 360.0;
             return f < 0 ? f + 360.0 : f;
         }
-        static double Norm(double inAcc) { inAcc %= 360.0; return inAcc < 0 ? inAcc + 360.0 : inAcc; }
+        static double Norm(double aci) { aci %= 360.0; return aci < 0 ? aci + 360.0 : aci; }
         static double Aci((double x, double y) p, double cx, double cy)
             => Math.Atan2(p.y - cy, p.x - cx) * 180.0 / Math.PI;
     }
@@ -606,10 +605,10 @@ public static class CadImportService
     /// her parçada orta noktanın kirişten sapması <see cref="KirisToleransMm"/> üstündeyse alt
     /// aralıklarda derinleşilir (<see cref="MaksDerinlik"/> / <see cref="MaksNokta"/> sınırlı).</summary>
     internal static List<(double x, double y)> OrnekleUyarlamali(
-        Func<double, (double x, double y)?> Nokta, double low, double high)
+        Func<double, (double x, double y)?> nokta, double low, double high)
     {
         var noktalar = new List<(double x, double y)>();
-        if (Nokta(low) is not { } nokta0) return noktalar;
+        if (nokta(low) is not { } nokta0) return noktalar;
         noktalar.Add(nokta0);
         var bas = nokta0;
         double basT = low;
@@ -618,11 +617,11 @@ public static class CadImportService
             // The parameter range is split into equal steps. Example: low 0, high 1 and 8
             // intervals give t1 = 0.125, 0.25, … 1.0.
             double t1 = low + (high - low) * i / BaslangicAralik;
-            var p1nullable = Nokta(t1);
+            var p1nullable = nokta(t1);
             // When a parameter gives no point it is skipped, and the next subdivision spans from
             // the last good point, so one missing sample does not end sampling.
             if (p1nullable is not { } p1) continue;
-            UyarlaBol(basT, t1, bas, p1, noktalar, 0, Nokta);
+            UyarlaBol(basT, t1, bas, p1, noktalar, 0, nokta);
             bas = p1;
             basT = t1;
         }
